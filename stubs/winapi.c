@@ -17,6 +17,7 @@
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
+#define ERROR_INVALID_USER_BUFFER 1784
 #define REG_MULTI_SZ 7
 #define MAX_DEVICES 16
 #define MAX_ID 128
@@ -29,9 +30,11 @@ static const char *path_suffix = "#{4d1e55b2-f16f-11cf-88cb-001111000030}";
 typedef uint16_t WCHAR;
 typedef int BOOL;
 
-/* The layouts that CS marshals: its Reserved fields are 32 bits wide. */
-typedef struct { uint32_t cbSize; uint8_t guid[16]; uint32_t Flags; uint32_t Reserved; } SP_DEVICE_INTERFACE_DATA;
-typedef struct { uint32_t cbSize; uint8_t guid[16]; uint32_t DevInst; uint32_t Reserved; } SP_DEVINFO_DATA;
+/* As in setupapi.h: Reserved is pointer-sized, and each call rejects a cbSize other than the
+ * size of its structure in this process (the detail data: 8 bytes in 64 bits, 6 in 32). */
+typedef struct { uint32_t cbSize; uint8_t guid[16]; uint32_t Flags; uintptr_t Reserved; } SP_DEVICE_INTERFACE_DATA;
+typedef struct { uint32_t cbSize; uint8_t guid[16]; uint32_t DevInst; uintptr_t Reserved; } SP_DEVINFO_DATA;
+#define DETAIL_DATA_SIZE (sizeof(void *) == 8 ? 8u : 6u)
 
 typedef struct { int count; char ids[MAX_DEVICES][MAX_ID]; } DeviceSet;
 
@@ -96,6 +99,8 @@ BOOL SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
 BOOL SetupDiEnumDeviceInterfaces(void *deviceInfoSet, void *deviceInfoData, const void *interfaceClassGuid,
                                  uint32_t memberIndex, SP_DEVICE_INTERFACE_DATA *data)
 {
+    if (data->cbSize != sizeof *data)
+        return done(0, ERROR_INVALID_USER_BUFFER);
     if (memberIndex >= (uint32_t)((DeviceSet *)deviceInfoSet)->count)
         return done(0, ERROR_NO_MORE_ITEMS);
     memcpy(data->guid, interfaceClassGuid, sizeof data->guid);
@@ -106,6 +111,8 @@ BOOL SetupDiEnumDeviceInterfaces(void *deviceInfoSet, void *deviceInfoData, cons
 
 BOOL SetupDiEnumDeviceInfo(void *deviceInfoSet, uint32_t memberIndex, SP_DEVINFO_DATA *data)
 {
+    if (data->cbSize != sizeof *data)
+        return done(0, ERROR_INVALID_USER_BUFFER);
     if (memberIndex >= (uint32_t)((DeviceSet *)deviceInfoSet)->count)
         return done(0, ERROR_NO_MORE_ITEMS);
     memset(data->guid, 0, sizeof data->guid);
@@ -118,6 +125,8 @@ BOOL SetupDiGetDeviceRegistryPropertyW(void *deviceInfoSet, SP_DEVINFO_DATA *dat
                                        uint32_t *regDataType, uint8_t *buffer, uint32_t bufferSize,
                                        uint32_t *requiredSize)
 {
+    if (data->cbSize != sizeof *data)
+        return done(0, ERROR_INVALID_USER_BUFFER);
     const char *id = ((DeviceSet *)deviceInfoSet)->ids[data->DevInst];
     uint32_t size = (uint32_t)(strlen(id) + 2) * sizeof(WCHAR);
     if (regDataType != NULL)
@@ -136,6 +145,8 @@ BOOL SetupDiGetDeviceInterfaceDetailW(void *deviceInfoSet, SP_DEVICE_INTERFACE_D
                                       uint32_t detailSize, uint32_t *requiredSize, void *deviceInfoData)
 {
     char path[MAX_ID + 64];
+    if (data->cbSize != sizeof *data || (detail != NULL && *(uint32_t *)detail != DETAIL_DATA_SIZE))
+        return done(0, ERROR_INVALID_USER_BUFFER);
     device_path(((DeviceSet *)deviceInfoSet)->ids[data->Reserved], path);
     uint32_t size = 4 + (uint32_t)(strlen(path) + 1) * sizeof(WCHAR);
     if (requiredSize != NULL)
