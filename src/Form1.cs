@@ -85,10 +85,12 @@ namespace CS
             // If either handle is missing, no I/O happens and READ shows the zero-filled INBuffer.
             if (int1.WriteHandleToUSBDevice != null && int1.ReadHandleToUSBDevice != null)
             {
-                WriteFile(int1.WriteHandleToUSBDevice, OUTBuffer, 65, ref bytesWritten, IntPtr.Zero);
-                // The read comes after the write and, with no overlapped structure, waits until
-                // the device sends a report.
-                ReadFileManagedBuffer(int1.ReadHandleToUSBDevice, INBuffer, 65, ref bytesRead, IntPtr.Zero);
+                // The read comes only after a successful write and, with no overlapped structure,
+                // waits until the device sends a report.
+                if (WriteFile(int1.WriteHandleToUSBDevice, OUTBuffer, 65, ref bytesWritten, IntPtr.Zero))
+                {
+                    ReadFileManagedBuffer(int1.ReadHandleToUSBDevice, INBuffer, 65, ref bytesRead, IntPtr.Zero);
+                }
             }
 
             // The whole 65-byte buffer is decoded, so trailing zero bytes appear as NUL
@@ -111,8 +113,10 @@ namespace CS
 
             if (int2.WriteHandleToUSBDevice != null && int2.ReadHandleToUSBDevice != null)
             {
-                WriteFile(int2.WriteHandleToUSBDevice, OUTBuffer, 65, ref bytesWritten, IntPtr.Zero);
-                ReadFileManagedBuffer(int2.ReadHandleToUSBDevice, INBuffer, 65, ref bytesRead, IntPtr.Zero);
+                if (WriteFile(int2.WriteHandleToUSBDevice, OUTBuffer, 65, ref bytesWritten, IntPtr.Zero))
+                {
+                    ReadFileManagedBuffer(int2.ReadHandleToUSBDevice, INBuffer, 65, ref bytesRead, IntPtr.Zero);
+                }
             }
 
             READ.Text = Encoding.GetEncoding("shift_jis").GetString(INBuffer);
